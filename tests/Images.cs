@@ -17,6 +17,8 @@ namespace ImageInspector.Tests
         }
         public static byte[] U16(int v,bool le){return le?new[]{(byte)v,(byte)(v>>8)}:new[]{(byte)(v>>8),(byte)v};}
         public static byte[] U32(uint v,bool le){return le?new[]{(byte)v,(byte)(v>>8),(byte)(v>>16),(byte)(v>>24)}:new[]{(byte)(v>>24),(byte)(v>>16),(byte)(v>>8),(byte)v};}
+        /// <summary>Folds the report's line ends: Mono's AppendLine writes \n beside the explicit \r\n.</summary>
+        public static string N(string s){return s.Replace("\r\n","\n");}
         public static string Save(byte[] data)
         {
             string path=Path.Combine(Path.GetTempPath(),"ii-"+Guid.NewGuid().ToString("N")+".img");

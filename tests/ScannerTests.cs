@@ -11,7 +11,6 @@ namespace ImageInspector.Tests
 {
     public class ScannerTests
     {
-        static string N(string s){return s.Replace("\r\n","\n");}
         static readonly string[] Exif={"IFD0:\n  Make 0x010F; тип 2; элементов 6: Canon\n","ExifIFD:\n  ISO 0x8827; тип 3; элементов 1: 200\n","InteropIFD:\n  Tag 0x0001; тип 2; элементов 4: R98\n",
             "GPS:\n  LatitudeRef 0x0001; тип 2; элементов 2: N\n  Latitude (DMS) 0x0002; тип 5; элементов 3: 55/1 (55), 45/1 (45), 30/1 (30)\n"};
 

@@ -44,7 +44,7 @@ namespace ImageInspector.Tests
         /// <summary>Brings the tab to the front, as a click on it would, and returns its text.</summary>
         public string Tab(string title)
         {
-            return Do(()=>{var page=Find<TabPage>(title);((TabControl)page.Parent).SelectedTab=page;return All(page).OfType<TextBox>().Single(t=>t.Multiline).Text.Replace("\r\n","\n");});
+            return Do(()=>{var page=Find<TabPage>(title);((TabControl)page.Parent).SelectedTab=page;return N(All(page).OfType<TextBox>().Single(t=>t.Multiline).Text);});
         }
         public void Click(string button){Do(()=>{Find<Button>(button).PerformClick();return 0;});}
         /// <summary>Clicks without waiting, for a button that opens a modal dialog.</summary>
@@ -59,6 +59,8 @@ namespace ImageInspector.Tests
         {
             var d=Dialog("Save As");Do(()=>All(d).OfType<ComboBox>().Single(c=>c.Text==suggested).Text=target);Press("Save",d);
         }
+        /// <summary>Waits for the window's error box and closes it with OK.</summary>
+        public void DismissError(){Press("OK",Dialog("Image Inspector"));Until(()=>Application.OpenForms.Count==1);}
         public void Dispose()
         {
             Do(()=>{foreach(var f in Application.OpenForms.Cast<Form>().Reverse().ToList())f.Close();return 0;});
@@ -103,8 +105,7 @@ namespace ImageInspector.Tests
                 Assert.Equal(page,ui.Tab("HEX — все байты"));
                 Assert.Equal("0x1000",ui.Offset);
                 ui.Offset="5000";ui.Press("Перейти");
-                ui.Press("OK",ui.Dialog("Image Inspector"));
-                ui.Until(()=>Application.OpenForms.Count==1);
+                ui.DismissError();
                 Assert.Equal(page,ui.Tab("HEX — все байты"));
                 Assert.Equal("5000",ui.Offset);
             }
@@ -122,7 +123,7 @@ namespace ImageInspector.Tests
                 byte[] report=File.ReadAllBytes(target);
                 Assert.Equal(new byte[]{0xEF,0xBB,0xBF},report.Take(3));
                 string text=Encoding.UTF8.GetString(report,3,report.Length-3);
-                foreach(var tab in new[]{"Обзор","Структура","EXIF / метаданные","Текст","Находки"})Assert.Contains(ui.Tab(tab),text.Replace("\r\n","\n"));
+                foreach(var tab in new[]{"Обзор","Структура","EXIF / метаданные","Текст","Находки"})Assert.Contains(ui.Tab(tab),N(text));
                 Assert.Contains("\r\n=== НАХОДКИ ===\r\nПОСЛЕ КОНЦА ИЗОБРАЖЕНИЯ",text);
             }
         }
@@ -159,8 +160,7 @@ namespace ImageInspector.Tests
             {
                 ui.Press(button);ui.SaveAs(Path.GetFileName(path)+suggested,path);
                 ui.Press("OK",ui.Dialog("Save"));
-                ui.Press("OK",ui.Dialog("Image Inspector"));
-                ui.Until(()=>Application.OpenForms.Count==1);
+                ui.DismissError();
                 Assert.Equal("Готово. Исходный файл не изменён.",ui.Status);
                 Assert.Equal(image,File.ReadAllBytes(path));
             }
