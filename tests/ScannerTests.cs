@@ -76,6 +76,8 @@ namespace ImageInspector.Tests
             Assert.Contains("Сигнатура ZIP (также DOCX/XLSX/APK и др.) @0x"+png.Length.ToString("X8")+" ("+png.Length+"); после конца изображения\n",f);
             Assert.Contains("); может быть обычным совпадением",f.Split('\n').Single(l=>l.StartsWith("Сигнатура PDF")));
             Assert.Contains("Прочитан ZIP-каталог (ничего не распаковано):\nsecret.txt | 15 байт | сжато ",f);
+            f=N(Scan(Cat(png,string.Concat(Enumerable.Repeat("MZ",200)),zip)).Findings);
+            Assert.Contains("[показаны первые 200 совпадений]\n\nПрочитан ZIP-каталог (ничего не распаковано):\nsecret.txt | ",f);
         }
 
         static byte[] Patch(byte[] data,int at,params byte[] with){var c=(byte[])data.Clone();with.CopyTo(c,at);return c;}
