@@ -1,7 +1,3 @@
-using System.IO;
-using System.Windows.Forms;
-using System.IO.Compression;
-
 namespace ImageInspector
 {
     public sealed class Result

@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Drawing.Imaging;
-using System.Windows.Forms;
-using System.Security.Principal;
 using System.Security.Cryptography;
 using System.IO.Compression;
 using System.Collections.Generic;
