@@ -28,7 +28,7 @@ namespace ImageInspector {
     else if(Has(0,6)&&(ASCII(0,6)=="GIF87a"||ASCII(0,6)=="GIF89a")){fmt="GIF";GIF();}
     else if(Has(0,12)&&ASCII(0,4)=="RIFF"&&ASCII(8,4)=="WEBP"){fmt="WebP";WEBP();}
     else if(At(0,(byte)'B',(byte)'M')){fmt="BMP";BMP();}
-    else if(At(0,(byte)'I',(byte)'I',(byte)42,0)||At(0,(byte)'M',(byte)'M',0,(byte)42)){fmt="TIFF";TIFF(0,b.Length);structure.AppendLine("У TIFF нет общего маркера конца: дополнительные байты нельзя надёжно отделить от данных изображения.");}
+    else if(At(0,(byte)'I',(byte)'I',42,0)||At(0,(byte)'M',(byte)'M',0,42)){fmt="TIFF";TIFF(0,b.Length);structure.AppendLine("У TIFF нет общего маркера конца: дополнительные байты нельзя надёжно отделить от данных изображения.");}
     else structure.AppendLine("Для этого формата нет встроенного структурного анализатора. Доступны строки, сигнатуры и все байты в HEX.");
    }catch(Exception ex){findings.AppendLine("Ошибка/повреждение структуры: "+ex.Message);}
    // Trailing data is reported only when a parser found an end earlier than the file length; end
@@ -48,7 +48,7 @@ namespace ImageInspector {
     // and no preset dictionary. Output is capped at 64 KiB so a small chunk cannot expand without
     // bound.
     if(!z)meta.AppendLine(enc.GetString(b,k,Math.Min(e-k,16384))+(e-k>16384?" [первые 16 КиБ]":""));
-    else{if(e-k<6||(b[k]&15)!=8||(((b[k]<<8)+b[k+1])%31)!=0||((b[k+1]&32)!=0))throw new InvalidDataException("Неверный zlib-заголовок");using(var ms=new MemoryStream(b,k+2,e-k-6,false))using(var def=new DeflateStream(ms,CompressionMode.Decompress))using(var o=new MemoryStream()){var chunk=new byte[4096];int r;bool limited=false;while((r=def.Read(chunk,0,chunk.Length))>0){int take=(int)Math.Min((long)r,64L*1024-o.Length);o.Write(chunk,0,take);if(take<r||o.Length==64L*1024){limited=true;break;}}meta.AppendLine(enc.GetString(o.ToArray())+(limited?" [распаковка ограничена 64 КиБ]":""));}}
+    else{if(e-k<6||(b[k]&15)!=8||(((b[k]<<8)+b[k+1])%31)!=0||((b[k+1]&32)!=0))throw new InvalidDataException("Неверный zlib-заголовок");using(var ms=new MemoryStream(b,k+2,e-k-6,false))using(var def=new DeflateStream(ms,CompressionMode.Decompress))using(var o=new MemoryStream()){var chunk=new byte[4096];int r;bool limited=false;while((r=def.Read(chunk,0,chunk.Length))>0){int take=(int)Math.Min(r,64L*1024-o.Length);o.Write(chunk,0,take);if(take<r||o.Length==64L*1024){limited=true;break;}}meta.AppendLine(enc.GetString(o.ToArray())+(limited?" [распаковка ограничена 64 КиБ]":""));}}
     meta.AppendLine();
    }catch(Exception ex){meta.AppendLine("Не удалось декодировать PNG-текст: "+ex.Message+"; исходные байты доступны в HEX.");}
   }
